@@ -17,7 +17,6 @@ using ValviVik.CribMaster.Data;
 using ValviVik.CribMaster.Data.Util;
 using WeighStationMachine;
 using ValviVik.ATR.Controls.MessageBoxHelper;
-using ValviVik.ATR.Controls.KitImage;
 using CommonResources;
 using System.Configuration;
 using Csla;
@@ -592,7 +591,7 @@ namespace WeighStationUtilities
                 {
                     // bringing the number too small will cause problems
                     ATRLiteManager.Global.OnErrorMessage(string.Format(CommonResources.ATRMessage.Unable_to_set_unit_weight_on_cribbin_0, cribBin),
-                        string.Format(CommonResources.ATRMessage.Unable_to_set_unit_weight_on_cribbin_0_Unit_weight_of_1_is_too_small_Please_try_again, cribBin, totalWeight)
+                        string.Format(CommonResources.ATRMessage.Unable_to_set_unit_weight_on_cribbin_0_Unit_weight_of_1_is_too_small_Please_try_again, cribBin, newUnitWeight)
                         , MessageBoxButtons.OK, false);
                     return false;
                 }
