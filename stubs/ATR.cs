@@ -94,7 +94,7 @@ namespace ValviVik.ATR.BOL
             return UIController.Global.UserInteractionRequest(message, caption, buttons, true);
         }
 
-        public void AddPendingTrans(PassiveIssueObject trans)
+        internal void AddPendingTrans(PassiveIssueObject trans)
         {
             lock (_pendingTranses)
             {

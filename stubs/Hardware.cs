@@ -14,7 +14,7 @@ namespace ValviVik.ATR.Hardware
 
 namespace ValviVik.ATR.Hardware.Hardware
 {
-    public class Scale
+    internal class Scale
     {
         public string CribBin { get; set; }
         public string Id { get; set; }
@@ -45,7 +45,7 @@ namespace ValviVik.ATR.Hardware.Hardware
             _scales.Add(new Scale { CribBin = cribBin, Id = id, Channel = channel, Capacity = capacity });
         }
 
-        public Scale GetScale(string cribBin)
+        internal Scale GetScale(string cribBin)
         {
             return _scales.FirstOrDefault(s => string.Equals(s.CribBin, cribBin, StringComparison.OrdinalIgnoreCase));
         }
