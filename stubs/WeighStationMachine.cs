@@ -235,12 +235,13 @@ namespace ValviVik.ATR.MachineManagement.MachineSpecificBL
                 var args = _helper.GetBinArgs(cribBin);
                 if (weight == args.PrevBinWeight)
                     continue;
+                bool weighedBefore = args.PrevBinWeight >= 0;
                 int quantity = 0;
-                if (args.PrevBinWeight >= 0 && args.SingleItemWeight > 0)
+                if (weighedBefore && args.SingleItemWeight > 0)
                     quantity = (int)Math.Round((args.PrevBinWeight - weight) / args.SingleItemWeight);
                 issues.Add(new PassiveIssueObject { CribBin = cribBin, Quantity = quantity });
                 var weightAdded = WeightAdded;
-                if (args.PrevBinWeight >= 0 && weight > args.PrevBinWeight && weightAdded != null)
+                if (weighedBefore && weight > args.PrevBinWeight && weightAdded != null)
                     weightAdded(cribBin, weight - args.PrevBinWeight);
             }
             var endIssue = EndIssue;

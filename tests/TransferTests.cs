@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using ValviVik.ATR.BOL;
 using ValviVik.ATR.Controls.Screens;
 using ValviVik.ATR.MachineManagement.MachineSpecificBL;

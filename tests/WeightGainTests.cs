@@ -1,4 +1,3 @@
-using System.Linq;
 using ValviVik.ATR.BOL;
 using ValviVik.ATR.Controls;
 using ValviVik.ATR.Controls.Screens;
