@@ -114,6 +114,27 @@ namespace Tests
         }
 
         [Fact]
+        public void AdjustmentsThatFailBookOnlyTheBinsNotAdjusted()
+        {
+            var kiosk = new Kiosk("20-A01", "20-A02").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
+            var cribMasterBin = Kiosk.CribMasterBin("20-A02");
+            cribMasterBin.BinQuantity = 1;
+            cribMasterBin.Save();
+            kiosk.Port.SetLoad("20-A01", 14);
+            kiosk.Port.SetLoad("20-A02", 14);
+            kiosk.Machine.OnEndIssue();
+            Assert.Equal(7, Kiosk.CribMasterBin("20-A01").BinQuantity);
+            Assert.Equal("20-A02", kiosk.Issued.Single().CribBin);
+
+            var unread = new Kiosk("21-A01").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
+            GlobalSettingsCache.Set("Options", "ReasonCode_ADJUST", "true");
+            unread.Port.SetLoad("21-A01", 14);
+            unread.Machine.OnEndIssue();
+            Assert.Equal(7, Kiosk.CribMasterBin("21-A01").BinQuantity);
+            Assert.Equal(3, unread.Issued.Single().Quantity);
+        }
+
+        [Fact]
         public void LogLightKitsLogsEachIncompleteKitOfTheCrib()
         {
             Kiosk.Settings(19, typeof(WeighStation)).LogLightKits = true;

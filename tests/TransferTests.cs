@@ -45,9 +45,13 @@ namespace Tests
         }
 
         [Fact]
-        public void ATransferAdjustReasonCodeTransfersTheOrderAndAdjustsTheDifference()
+        public void ATransferAdjustReasonCodeTransfersTheOrderAndAdjustsTheDifferenceOrBooksAllThatCannotBeAdjusted()
         {
             new TransferRequest { Id = 4201, CribBinTo = "42-A01", Quantity = 3, DateOrdered = DateTime.Today.AddDays(-1) }.Save();
+            var owing = Start("42-A02", 4203, 5);
+            var cribMasterBin = Kiosk.CribMasterBin("42-A02");
+            cribMasterBin.BinQuantity = -10;
+            cribMasterBin.Save();
             var kiosk = Start("42-A01", 4202, 5, TransferType.Satellite);
             GlobalSettingsCache.Set("Options", "ReasonCode_TransferAdjust_Def", "XFER");
 
@@ -55,6 +59,9 @@ namespace Tests
             Assert.Equal(16, Kiosk.CribMasterBin("42-A01").BinQuantity);
             Assert.Equal(16, Kiosk.KioskBin("42-A01").BinQuantity);
             Assert.Equal(TransferStatus.Initiated, TransferRequest.Get("4201").TransferStatus);
+
+            Assert.Equal(-4, PutOn(owing, "42-A02", 4, 20));
+            Assert.Equal(-5, Kiosk.CribMasterBin("42-A02").BinQuantity);
         }
 
         [Fact]

@@ -252,9 +252,8 @@ namespace WeighStationUtilities
                                         ValviVik.ATR.Data.STATION stationSave = Csla.WORMapper.WORMapperBusinessBase<ValviVik.ATR.Data.STATION>.Get(cribBin);
                                         stationSave.SetBinQuantity(sdfStation.BinQuantity.GetValueOrDefault(0));
                                         stationSave.Save();
+                                        atrLiteQuantityDelta = 0;
                                     }
-
-                                    atrLiteQuantityDelta = 0;
                                 }
                             }
                             catch (Exception ex)
@@ -358,9 +357,10 @@ namespace WeighStationUtilities
                 var applicableScreen = UIController.Global.ActiveScreen is AdjustCountScreen ||
                     UIController.Global.ActiveScreen is ReceiveScreen || UIController.Global.ActiveScreen is CompleteTransfersScreen;
 
+                var notAdjusted = arg2.ToList();
                 if ((applicableScreen || UIController.Global.ActiveScreen is StartupScreen ||
-                    UIController.Global.ActiveScreen is InitialScreen) && !DoAdjustments(applicableScreen, arg2))
-                    CreateAutoTranses(crib, arg2, savePending);
+                    UIController.Global.ActiveScreen is InitialScreen) && !DoAdjustments(applicableScreen, notAdjusted))
+                    CreateAutoTranses(crib, notAdjusted, savePending);
             }
 
         }
@@ -428,10 +428,10 @@ namespace WeighStationUtilities
             catch (Exception ex)
             {
                 ATRLiteManager.SetDisconnected(ex);
-                connected = false;
+                return false;
             }
 
-            foreach (PassiveIssueObject p in arg2)
+            foreach (PassiveIssueObject p in arg2.ToList())
             {
                 ValviVik.CribMaster.Data.STATION iRow = null;
                 try
@@ -462,6 +462,7 @@ namespace WeighStationUtilities
                         p.CribBin, binQuantityChanger.OldBinQuantity, binQuantityChanger.NewBinQuantity);
                         // save
                         binQuantityChanger = binQuantityChanger.Save();
+                        arg2.Remove(p);
                     }
                     catch (Exception ex)
                     {
