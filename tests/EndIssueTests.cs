@@ -116,21 +116,21 @@ namespace Tests
         [Fact]
         public void AdjustmentsThatFailBookOnlyTheBinsNotAdjusted()
         {
-            var kiosk = new Kiosk("20-A01", "20-A02").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
-            var cribMasterBin = Kiosk.CribMasterBin("20-A02");
+            var kiosk = new Kiosk("24-A01", "24-A02").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
+            var cribMasterBin = Kiosk.CribMasterBin("24-A02");
             cribMasterBin.BinQuantity = 1;
             cribMasterBin.Save();
-            kiosk.Port.SetLoad("20-A01", 14);
-            kiosk.Port.SetLoad("20-A02", 14);
+            kiosk.Port.SetLoad("24-A01", 14);
+            kiosk.Port.SetLoad("24-A02", 14);
             kiosk.Machine.OnEndIssue();
-            Assert.Equal(7, Kiosk.CribMasterBin("20-A01").BinQuantity);
-            Assert.Equal("20-A02", kiosk.Issued.Single().CribBin);
+            Assert.Equal(7, Kiosk.CribMasterBin("24-A01").BinQuantity);
+            Assert.Equal("24-A02", kiosk.Issued.Single().CribBin);
 
-            var unread = new Kiosk("21-A01").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
+            var unread = new Kiosk("25-A01").Start((c, hw, h) => new WeighStation(c, hw, h), new AdjustCountScreen());
             GlobalSettingsCache.Set("Options", "ReasonCode_ADJUST", "true");
-            unread.Port.SetLoad("21-A01", 14);
+            unread.Port.SetLoad("25-A01", 14);
             unread.Machine.OnEndIssue();
-            Assert.Equal(7, Kiosk.CribMasterBin("21-A01").BinQuantity);
+            Assert.Equal(7, Kiosk.CribMasterBin("25-A01").BinQuantity);
             Assert.Equal(3, unread.Issued.Single().Quantity);
         }
 
