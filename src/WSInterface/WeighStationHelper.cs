@@ -155,13 +155,13 @@ namespace WeighStationUtilities
 
                     if (ti != null)
                     {
-                        int orginalTransQty = ti.Quantity;
-                        int tolerance = orginalTransQty * tolerancePercent;
+                        int originalTransQty = ti.Quantity;
+                        int tolerance = originalTransQty * tolerancePercent;
                         tolerance += 50;
                         tolerance /= 100;
 
-                        int upperTolerance = orginalTransQty + tolerance;
-                        int lowerTolerance = orginalTransQty - tolerance;
+                        int upperTolerance = originalTransQty + tolerance;
+                        int lowerTolerance = originalTransQty - tolerance;
 
                         if (atrLiteQuantityDelta >= lowerTolerance &&
                             atrLiteQuantityDelta <= upperTolerance)
@@ -173,16 +173,16 @@ namespace WeighStationUtilities
                             {
                                 ti.TsfQuantity = ti.Quantity;
                             }
-                            else if (orginalTransQty >= atrLiteQuantityDelta)
+                            else if (originalTransQty >= atrLiteQuantityDelta)
                             {
                                 ti.TsfQuantity = atrLiteQuantityDelta;
                             }
                             else
                             {
-                                ti.TsfQuantity = orginalTransQty;
+                                ti.TsfQuantity = originalTransQty;
                             }
 
-                            atrLiteQuantityDelta -= orginalTransQty;
+                            atrLiteQuantityDelta -= originalTransQty;
 
                             bool setDefaultEmp = false;
                             try
@@ -218,8 +218,8 @@ namespace WeighStationUtilities
                                 station.Save();
                                 if (atrLiteQuantityDelta != 0 && !string.IsNullOrEmpty(reasonCode))
                                 {
-                                    var sdfStation = Csla.WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.STATION>.Get(cribBin);
-                                    int liteQuantity = sdfStation.BinQuantity.GetValueOrDefault(0) + atrLiteQuantityDelta;
+                                    var cribMasterStation = Csla.WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.STATION>.Get(cribBin);
+                                    int newBinQuantity = cribMasterStation.BinQuantity.GetValueOrDefault(0) + atrLiteQuantityDelta;
 
                                     // check for flags
                                     bool adjustUsage = GlobalSettingsCache.Get("Purchasing", "AdjustUsage", false);
@@ -227,16 +227,16 @@ namespace WeighStationUtilities
                                     if (adjustUsage)
                                         flags |= InventoryManager.CountFlags.UpdateUsage;
 
-                                    BinQuantityChanger binQtychanger = BinQuantityChanger.Create(sdfStation);
-                                    sdfStation.BinQuantityChanger = binQtychanger;
+                                    BinQuantityChanger binQuantityChanger = BinQuantityChanger.Create(cribMasterStation);
+                                    cribMasterStation.BinQuantityChanger = binQuantityChanger;
 
-                                    binQtychanger.EmployeeId = string.IsNullOrEmpty(ATRLiteManager.Global.CurrentEmployee) ? ATRLiteManager.DefaultEmployee : ATRLiteManager.Global.CurrentEmployee;
-                                    binQtychanger.CountOptions = flags;
-                                    binQtychanger.NewBinQuantity = liteQuantity;
-                                    binQtychanger.ReasonCode = reasonCode;
+                                    binQuantityChanger.EmployeeId = string.IsNullOrEmpty(ATRLiteManager.Global.CurrentEmployee) ? ATRLiteManager.DefaultEmployee : ATRLiteManager.Global.CurrentEmployee;
+                                    binQuantityChanger.CountOptions = flags;
+                                    binQuantityChanger.NewBinQuantity = newBinQuantity;
+                                    binQuantityChanger.ReasonCode = reasonCode;
 
                                     bool binSave = false;
-                                    if (binQtychanger.BrokenRulesCollection.ErrorCount > 0)
+                                    if (binQuantityChanger.BrokenRulesCollection.ErrorCount > 0)
                                     {
                                         atrLiteQuantityDelta = -quantity;
                                     }
@@ -247,10 +247,10 @@ namespace WeighStationUtilities
 
                                     if (binSave)
                                     {
-                                        sdfStation = sdfStation.Save();
+                                        cribMasterStation = cribMasterStation.Save();
                                         // Update the ATR'Lite item 
                                         ValviVik.ATR.Data.STATION stationSave = Csla.WORMapper.WORMapperBusinessBase<ValviVik.ATR.Data.STATION>.Get(cribBin);
-                                        stationSave.SetBinQuantity(sdfStation.BinQuantity.GetValueOrDefault(0));
+                                        stationSave.SetBinQuantity(cribMasterStation.BinQuantity.GetValueOrDefault(0));
                                         stationSave.Save();
                                         atrLiteQuantityDelta = 0;
                                     }
