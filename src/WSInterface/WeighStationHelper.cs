@@ -88,8 +88,8 @@ namespace WeighStationUtilities
             }
             else if (Machine.HardwareInterface is IDoorSwitch)
             {
-                var iDSwitch = Machine.HardwareInterface as IDoorSwitch;
-                if (!iDSwitch.IsDoorOpen())
+                var doorSwitch = Machine.HardwareInterface as IDoorSwitch;
+                if (!doorSwitch.IsDoorOpen())
                     ProcessAbsentTranses(Machine.Crib, arg2, true);
                 if (!_initialized && arg2.Count > 0)
                 {
@@ -472,10 +472,10 @@ namespace WeighStationUtilities
                     }
                     finally
                     {
-                        var dd2 = UIController.Global.RequestSynchronizationContext();
-                        if (dd2 != null)
+                        var syncContext = UIController.Global.RequestSynchronizationContext();
+                        if (syncContext != null)
                         {
-                            dd2.Post(new System.Threading.SendOrPostCallback(
+                            syncContext.Post(new System.Threading.SendOrPostCallback(
                                 state =>
                                 {
                                     UIController.Global.ActiveScreen.Refresh();
@@ -505,18 +505,18 @@ namespace WeighStationUtilities
                     _machine.WeightAdded += new Action<string, double>(Machine_WeightAdded);
                     if (_machine.HardwareInterface != null)
                     {
-                        var iReady = (WeighStationMachineInterface)_machine.HardwareInterface;
-                        if (iReady != null)
+                        var iWs = (WeighStationMachineInterface)_machine.HardwareInterface;
+                        if (iWs != null)
                         {
-                            iReady.OverCapacity -= new Action<string, int, double>(m_OverCapacity);
-                            iReady.OverCapacity += new Action<string, int, double>(m_OverCapacity);
+                            iWs.OverCapacity -= new Action<string, int, double>(HardwareInterface_OverCapacity);
+                            iWs.OverCapacity += new Action<string, int, double>(HardwareInterface_OverCapacity);
                         }
                     }
                 }
             }
         }
 
-        private void m_OverCapacity(string id, int channel, double weight)
+        private void HardwareInterface_OverCapacity(string id, int channel, double weight)
         {
             var cribBin = Machine.GetCribBin(id, channel);
             if (cribBin != null)
@@ -654,23 +654,23 @@ namespace WeighStationUtilities
                 if (transList == null || transList.Count == 0)
                     return true;
 
-                foreach (var D in bins)
+                foreach (var bin in bins)
                 {
 
-                    TransferRequest tr = transList.Where(o => { return !string.IsNullOrEmpty(o.CribBinTo) && o.CribBinTo.Equals(D); })
+                    TransferRequest tr = transList.Where(o => { return !string.IsNullOrEmpty(o.CribBinTo) && o.CribBinTo.Equals(bin); })
                         .Where(o => o.TsfQuantity > 0).FirstOrDefault();
                     if (tr == null || tr.TsfQuantity == 0)
                     {
-                        OnReceive(D, false);
+                        OnReceive(bin, false);
                     }
                     else
                     {
-                        OnReceive(D, true);
+                        OnReceive(bin, true);
 
 
-                        if (RecalcUnitWeights(D, tr.TsfQuantity))
+                        if (RecalcUnitWeights(bin, tr.TsfQuantity))
                         {
-                            Adjust(D, tr.TsfQuantity);
+                            Adjust(bin, tr.TsfQuantity);
                         }
                     }
 
@@ -689,26 +689,26 @@ namespace WeighStationUtilities
             {
                 var items = (UIController.Global.ActiveScreen as ReceiveScreen).POList;
                 if (items == null || items.Count == 0) return;
-                foreach (var D in bins)
+                foreach (var bin in bins)
                 {
-                    var eachOne = from o in items
-                                  where !string.IsNullOrEmpty(o.CribBin) && o.CribBin.Equals(D)
+                    var binItems = from o in items
+                                  where !string.IsNullOrEmpty(o.CribBin) && o.CribBin.Equals(bin)
                                   && o.RecdQuantity  > 0
                                   select o;
 
-                    foreach (ReceiveOneItem roi in eachOne)
+                    foreach (ReceiveOneItem roi in binItems)
                     {
                         if (roi != null && roi.RecdQuantity != 0)
                         {
-                            OnReceive(D, true);
-                            if (RecalcUnitWeights(D, roi.RecdQuantity))
+                            OnReceive(bin, true);
+                            if (RecalcUnitWeights(bin, roi.RecdQuantity))
                             {
-                                Adjust(D, roi.RecdQuantity);
+                                Adjust(bin, roi.RecdQuantity);
                             }
                         }
                         else
                         {
-                            OnReceive(D, false);
+                            OnReceive(bin, false);
                         }
                     }
                 }
