@@ -59,11 +59,11 @@ namespace WeighStationUtilities
 
         #region machine event handlers
 
-        private void Machine_EndIssue(IPassiveIssue arg1, IList<PassiveIssueObject> arg2)
+        private void Machine_EndIssue(IPassiveIssue sender, IList<PassiveIssueObject> passiveIssues)
         {
             if ((Machine as FreeStock) != null)
             {
-                ProcessAbsentTranses(Machine.Crib, arg2, (Machine as FreeStock).HideTransactions);
+                ProcessAbsentTranses(Machine.Crib, passiveIssues, (Machine as FreeStock).HideTransactions);
             }
             else if (Machine as WalkInWeighStation != null && UIController.Global.CurrentState == UIController.States.WalkinKiosk)
             {
@@ -74,31 +74,31 @@ namespace WeighStationUtilities
                     var theBin = string.IsNullOrEmpty(item.AlternateCribBinForReceive) ? item.CribBin : item.AlternateCribBinForReceive;
                     if (!string.IsNullOrEmpty(theBin))
                     {
-                        var wsItem = arg2.FirstOrDefault(p => string.Equals(p.CribBin, theBin, StringComparison.InvariantCultureIgnoreCase) && p.Quantity < 0);
+                        var wsItem = passiveIssues.FirstOrDefault(p => string.Equals(p.CribBin, theBin, StringComparison.InvariantCultureIgnoreCase) && p.Quantity < 0);
                         if (wsItem != null)
                         {
                             item.RecdQuantity = -wsItem.Quantity;
-                            arg2.Remove(wsItem);
+                            passiveIssues.Remove(wsItem);
                         }
                     }
                 }
                 screen.POList.RaiseListChangedEvents = true;
                 screen.RefreshGrid();
-                ProcessAbsentTranses(Machine.Crib, arg2, true);
+                ProcessAbsentTranses(Machine.Crib, passiveIssues, true);
             }
             else if (Machine.HardwareInterface is IDoorSwitch)
             {
                 var doorSwitch = Machine.HardwareInterface as IDoorSwitch;
                 if (!doorSwitch.IsDoorOpen())
-                    ProcessAbsentTranses(Machine.Crib, arg2, true);
-                if (!_initialized && arg2.Count > 0)
+                    ProcessAbsentTranses(Machine.Crib, passiveIssues, true);
+                if (!_initialized && passiveIssues.Count > 0)
                 {
-                    var message = string.Format("{0} WeighStation transactions processed on startup", arg2.Count);
+                    var message = string.Format("{0} WeighStation transactions processed on startup", passiveIssues.Count);
                     EventLogger.Log(message, EventLogTypes.Detail, "WEIGHSTATION", Machine.Crib.ToString());
                 }
             }
 
-            foreach (var p in arg2)
+            foreach (var p in passiveIssues)
             {
                 var station = Csla.WORMapper.WORMapperBusinessBase<ValviVik.ATR.Data.STATION>.Get(p.CribBin);
                 if (station != null)
@@ -114,7 +114,7 @@ namespace WeighStationUtilities
             {
                 System.Threading.WaitCallback kitCallback = state =>
                 {
-                    foreach (var theBin in MachineManager.GlobalManager.CribBinProvider(((IMachine)arg1).Crib))
+                    foreach (var theBin in MachineManager.GlobalManager.CribBinProvider(((IMachine)sender).Crib))
                     {
                         WeighStationKitProcess(theBin, false);
                     }
@@ -342,7 +342,7 @@ namespace WeighStationUtilities
             }
         }
         #region private methods
-        private void ProcessAbsentTranses(int crib, IList<PassiveIssueObject> arg2, bool savePending)
+        private void ProcessAbsentTranses(int crib, IList<PassiveIssueObject> passiveIssues, bool savePending)
         {
             if (Machine.CreateTransOnAllWeightChange ||
                 (UIController.Global.ActiveScreen as InitialScreen) != null ||
@@ -350,14 +350,14 @@ namespace WeighStationUtilities
                 (WeighStationMachine.Properties.Settings.Default.GetCribSettings(Machine.Crib,
                 Machine.GetType()) as WeighStationMachine.Properties.Settings).IssueOnStartup))
             {
-                CreateAutoTranses(crib, arg2, savePending);
+                CreateAutoTranses(crib, passiveIssues, savePending);
             }
             else
             {
                 var applicableScreen = UIController.Global.ActiveScreen is AdjustCountScreen ||
                     UIController.Global.ActiveScreen is ReceiveScreen || UIController.Global.ActiveScreen is CompleteTransfersScreen;
 
-                var notAdjusted = arg2.ToList();
+                var notAdjusted = passiveIssues.ToList();
                 if ((applicableScreen || UIController.Global.ActiveScreen is StartupScreen ||
                     UIController.Global.ActiveScreen is InitialScreen) && !DoAdjustments(applicableScreen, notAdjusted))
                     CreateAutoTranses(crib, notAdjusted, savePending);
@@ -365,12 +365,12 @@ namespace WeighStationUtilities
 
         }
 
-        private void CreateAutoTranses(int crib, IList<PassiveIssueObject> arg2, bool savePending)
+        private void CreateAutoTranses(int crib, IList<PassiveIssueObject> passiveIssues, bool savePending)
         {
             bool stopTrans = ValviVik.ATR.BOL.ATRLiteRFID.GlobalManager.StopTransaction;
             ValviVik.ATR.BOL.ATRLiteRFID.GlobalManager.StopTransaction = false;
             var transactionManager = new PassiveIssueManager();
-            transactionManager.PassiveIssueManager_EndIssue((IPassiveIssue)Machine, arg2);
+            transactionManager.PassiveIssueManager_EndIssue((IPassiveIssue)Machine, passiveIssues);
             PassiveIssueManager.OnEndPassiveIssue(transactionManager);
             if (savePending)
             {
@@ -380,7 +380,7 @@ namespace WeighStationUtilities
             ValviVik.ATR.BOL.ATRLiteRFID.GlobalManager.StopTransaction = stopTrans;
         }
 
-        private bool DoAdjustments(bool receiveOrAdjust, IList<PassiveIssueObject> arg2)
+        private bool DoAdjustments(bool receiveOrAdjust, IList<PassiveIssueObject> passiveIssues)
         {
             bool connected = ATRLiteManager.Connected;
             bool adjustUsage = false;
@@ -431,7 +431,7 @@ namespace WeighStationUtilities
                 return false;
             }
 
-            foreach (PassiveIssueObject p in arg2.ToList())
+            foreach (PassiveIssueObject p in passiveIssues.ToList())
             {
                 ValviVik.CribMaster.Data.STATION iRow = null;
                 try
@@ -462,7 +462,7 @@ namespace WeighStationUtilities
                         p.CribBin, binQuantityChanger.OldBinQuantity, binQuantityChanger.NewBinQuantity);
                         // save
                         binQuantityChanger = binQuantityChanger.Save();
-                        arg2.Remove(p);
+                        passiveIssues.Remove(p);
                     }
                     catch (Exception ex)
                     {
