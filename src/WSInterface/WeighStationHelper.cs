@@ -61,11 +61,11 @@ namespace WeighStationUtilities
 
         private void Machine_EndIssue(IPassiveIssue sender, IList<PassiveIssueObject> passiveIssues)
         {
-            if ((Machine as FreeStock) != null)
+            if (Machine is FreeStock)
             {
                 ProcessAbsentTranses(Machine.Crib, passiveIssues, (Machine as FreeStock).HideTransactions);
             }
-            else if (Machine as WalkInWeighStation != null && UIController.Global.CurrentState == UIController.States.WalkinKiosk)
+            else if (Machine is WalkInWeighStation && UIController.Global.CurrentState == UIController.States.WalkinKiosk)
             {
                 var screen = UIController.Global.ActiveScreen as ReceiveScreen;
                 screen.POList.RaiseListChangedEvents = false;
@@ -345,7 +345,7 @@ namespace WeighStationUtilities
         private void ProcessAbsentTranses(int crib, IList<PassiveIssueObject> passiveIssues, bool savePending)
         {
             if (Machine.CreateTransOnAllWeightChange ||
-                (UIController.Global.ActiveScreen as InitialScreen) != null ||
+                UIController.Global.ActiveScreen is InitialScreen ||
                 (UIController.Global.ActiveScreen is StartupScreen &&
                 (WeighStationMachine.Properties.Settings.Default.GetCribSettings(Machine.Crib,
                 Machine.GetType()) as WeighStationMachine.Properties.Settings).IssueOnStartup))
@@ -555,7 +555,7 @@ namespace WeighStationUtilities
             ProgressBarForm.StopIndefinite();
             ATRLiteManager.Logger.InfoFormat("Weight for crib-bin {0} retrieved: weight = {1}", cribBin, totalWeight);
 
-            global::ValviVik.CribMaster.Data.STATION cribMasterItem = Csla.WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.STATION>.Get(cribBin);
+            ValviVik.CribMaster.Data.STATION cribMasterItem = Csla.WORMapper.WORMapperBusinessBase<ValviVik.CribMaster.Data.STATION>.Get(cribBin);
             ValviVik.ATR.Data.STATION liteItem = Csla.WORMapper.WORMapperBusinessBase<ValviVik.ATR.Data.STATION>.Get(cribBin);
 
             int quantity = newQuantity;
@@ -737,8 +737,7 @@ namespace WeighStationUtilities
 
         public WeighBinArgs GetBinArgs(string cribBin)
         {
-            var binArgs = new HelperWeighBinArgs(cribBin);
-            return binArgs;
+            return new HelperWeighBinArgs(cribBin);
         }
 
         public class HelperWeighBinArgs : WeighBinArgs
